@@ -4,7 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using Torvonix.Setup.Localization.PSResources;
+using static Torvonix.Setup.Localization.PSResources;
 
 #endregion
 

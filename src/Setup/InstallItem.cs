@@ -10,17 +10,6 @@ using Torvonix.Setup.UpdateService;
 namespace Torvonix.Setup
 {
     /// <summary>
-    /// Failed is negative and the rest count up in the order an item moves through processing.
-    /// </summary>
-    public enum InstallStatus
-    {
-        Failed = -1,
-        StandBy = 0,
-        Processing = 1,
-        OK = 2
-    }
-
-    /// <summary>
     /// Class that represents any action within the installation process
     /// </summary>
     internal class InstallItem

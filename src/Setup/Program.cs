@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 using System.Threading;
 
-using Torvonix.Setup.Localization.PSResources;
+using static Torvonix.Setup.Localization.PSResources;
 
 namespace Torvonix.Setup
 {

@@ -39,6 +39,11 @@ namespace Torvonix.Setup.Adapters
             get { return true; }
         }
 
+        internal override bool IsInstalled()
+        {
+            return File.Exists(m_Destination);
+        }
+
         internal override UInt32 Install(String targetDir, SetupWizard host)
         {
             UnInstall();

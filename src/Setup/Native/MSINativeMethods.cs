@@ -329,3 +329,36 @@ namespace Torvonix.Setup.Native
     /// </summary>
     internal delegate int MsiInstallUIHandler(IntPtr context, uint messageType, [param:MarshalAs(UnmanagedType.LPTStr)] string message);
 }
+
+namespace Torvonix.Setup.Native
+{
+    /// <summary>
+    /// The msi.dll functions that the setup calls, through their Unicode entry points.
+    /// </summary>
+    internal static class MsiNativeMethods
+    {
+        [DllImport(Constants.MSILibrary, CharSet = CharSet.Unicode, EntryPoint = "MsiInstallProductW")]
+        internal static extern uint MsiInstallProduct(string packagePath, string commandLine);
+
+        [DllImport(Constants.MSILibrary, CharSet = CharSet.Unicode, EntryPoint = "MsiOpenDatabaseW")]
+        internal static extern uint MsiOpenDatabase(string databasePath, IntPtr persist, out IntPtr database);
+
+        [DllImport(Constants.MSILibrary, CharSet = CharSet.Unicode, EntryPoint = "MsiGetSummaryInformationW")]
+        internal static extern uint MsiGetSummaryInformation(IntPtr database, string databasePath, uint updateCount, out IntPtr summaryInfo);
+
+        [DllImport(Constants.MSILibrary, CharSet = CharSet.Unicode, EntryPoint = "MsiSummaryInfoGetPropertyW")]
+        internal static extern uint MsiSummaryInfoGetProperty(IntPtr summaryInfo, uint property, out uint dataType, out int intValue, ref FILETIME fileTimeValue, System.Text.StringBuilder value, ref uint valueLength);
+
+        [DllImport(Constants.MSILibrary, CharSet = CharSet.Unicode, EntryPoint = "MsiSummaryInfoSetPropertyW")]
+        internal static extern uint MsiSummaryInfoSetProperty(IntPtr summaryInfo, uint property, uint dataType, int intValue, ref FILETIME fileTimeValue, string value);
+
+        [DllImport(Constants.MSILibrary)]
+        internal static extern uint MsiSummaryInfoPersist(IntPtr summaryInfo);
+
+        [DllImport(Constants.MSILibrary)]
+        internal static extern uint MsiDatabaseCommit(IntPtr database);
+
+        [DllImport(Constants.MSILibrary)]
+        internal static extern uint MsiCloseHandle(IntPtr handle);
+    }
+}

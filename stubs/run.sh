@@ -1,0 +1,24 @@
+#!/bin/sh
+# Builds the stand-ins for what Windows supplies (stubs/native, ngen.sh) into stubs/out and runs the
+# command given with them loaded: msi, shell32, wintrust and fusion through LD_LIBRARY_PATH, kernel32 through
+# LD_PRELOAD, ngen under WINDIR. MSI_STUB_LOG, NGEN_STUB_LOG and ProgramFiles may be set beforehand.
+set -e
+stubs=$(cd "$(dirname "$0")" && pwd)
+out=$stubs/out
+mkdir -p "$out"
+for name in kernel32 shell32 wintrust msi fusion; do
+    if [ ! -f "$out/lib$name.so" ] || [ "$stubs/native/$name.c" -nt "$out/lib$name.so" ] || [ "$stubs/native/wstr.h" -nt "$out/lib$name.so" ]; then
+        gcc -shared -fPIC -O2 -Wall -o "$out/lib$name.so" "$stubs/native/$name.c"
+    fi
+done
+for bits in "" 64; do
+    mkdir -p "$out/windir/Microsoft.NET/Framework$bits/v4.0.30319"
+    cp "$stubs/ngen.sh" "$out/windir/Microsoft.NET/Framework$bits/v4.0.30319/ngen.exe"
+done
+export LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export LD_PRELOAD="$out/libkernel32.so${LD_PRELOAD:+ $LD_PRELOAD}"
+export WINDIR="$out/windir"
+export ProgramFiles="${ProgramFiles:-$out/ProgramFiles}"
+export MSI_STUB_LOG="${MSI_STUB_LOG:-$out/msi.log}"
+export NGEN_STUB_LOG="${NGEN_STUB_LOG:-$out/ngen.log}"
+exec "$@"
