@@ -1,6 +1,6 @@
 /* Stand-in for Windows Installer (msi.dll), which Windows supplies. It installs nothing: it checks that a
    package is there and is a Windows Installer file (a compound file), answers Windows Installer's codes,
-   and appends each call to the log file that MSI_STUB_LOG names. The summary information's Template is
+   and appends each call to the log file that MSI_STUB_LOG names; REBOOT=Force ends an install with 3010. The summary information's Template is
    found as the plain string that a package stores ("Intel;1033"); a new one is recorded, not written. */
 #include <stdio.h>
 #include "wstr.h"
@@ -13,6 +13,7 @@
 #define ERROR_INSTALL_PACKAGE_INVALID 1620
 #define ERROR_FUNCTION_FAILED 1627
 #define ERROR_DATATYPE_MISMATCH 1629
+#define ERROR_SUCCESS_REBOOT_REQUIRED 3010
 #define PID_TEMPLATE 7
 #define VT_EMPTY 0
 #define VT_LPSTR 30
@@ -65,6 +66,8 @@ uint32_t MsiInstallProductW(const uint16_t *package, const uint16_t *commandLine
     char *path = utf8_from_utf16(package), *line = utf8_from_utf16(commandLine), *data = NULL;
     long size;
     unsigned code = read_package(path, ERROR_INSTALL_PACKAGE_OPEN_FAILED, ERROR_INSTALL_PACKAGE_INVALID, &data, &size);
+    /* REBOOT=Force makes an install end needing a restart, which Windows Installer reports as 3010. */
+    if (!code && line && (strstr(line, "REBOOT=\"Force\"") || strstr(line, "REBOOT=Force"))) code = ERROR_SUCCESS_REBOOT_REQUIRED;
     log_line("install", path ? path : "", line, code);
     free(data); free(path); free(line);
     return code;
