@@ -70,9 +70,11 @@ namespace Torvonix.Setup.Tests
         static void Clean()
         {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Torvonix Ltd", false);
+            // The database path is relative here ("C:\Torvonix\Data" is a folder name under Linux).
             string database = SetupWizard.GetSSCEDatabasePath();
-            if (File.Exists(database))
-                File.Delete(database);
+            string top = database.Substring(0, database.IndexOf(Path.DirectorySeparatorChar));
+            if (Directory.Exists(top))
+                Directory.Delete(top, true);
         }
 
         public void Dispose()
