@@ -16,7 +16,6 @@ namespace Torvonix.Common.Windows
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address ?? _TestAddress);
             request.Proxy = useDefaultProxy ? WebRequest.DefaultWebProxy : null;
-            request.Timeout = 15000;
             try
             {
                 using (WebResponse response = request.GetResponse())
