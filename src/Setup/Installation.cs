@@ -22,7 +22,6 @@ namespace Torvonix.Setup
         internal static readonly String[] _Assemblies = new String[] { Constants.TorvonixAssembly };
 
         private const uint ERROR_INSTALL_FAILURE = 1603;
-        private const uint ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
 
         private InstallItem[] m_Items;
 
@@ -193,7 +192,7 @@ namespace Torvonix.Setup
                 catch (Exception)
                 {
                 }
-                if (code == ERROR_SUCCESS_REBOOT_REQUIRED)
+                if (code == Installer.ERROR_SUCCESS_REBOOT_REQUIRED)
                     Host.RebootRequired = true;
                 if (!Installer.IsSuccessful(code))
                 {

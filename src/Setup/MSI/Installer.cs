@@ -10,7 +10,7 @@ namespace Torvonix.Setup.MSI
         private const uint PID_TEMPLATE = 7;
         private const uint VT_LPSTR = 30;
         private const uint ERROR_SUCCESS_REBOOT_INITIATED = 1641;
-        private const uint ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
+        internal const uint ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
 
         /// <summary>
         /// Sets the platform of the package's Template summary property ("x64;1033" or "Intel;1033")
