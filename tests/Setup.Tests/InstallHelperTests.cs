@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using Torvonix.Setup.Adapters;
+using Torvonix.Setup.Native;
 using Xunit;
 
 namespace Torvonix.Setup.Tests
@@ -70,10 +71,11 @@ namespace Torvonix.Setup.Tests
                 string staged = Assert.Single(Directory.GetFiles(staging));
                 Assert.Matches(@"Torvonix_\d+\.msi$", staged);
                 Assert.NotEqual(older, staged);
+                string platform = Processor.Architecture == ProcessorArchitecture.X64 ? "x64" : "Intel";
                 Assert.Equal(new[]
                 {
                     String.Format("install\t{0}\tREMOVE=ALL SKIPCLEANUP=1 \t0", older),
-                    String.Format("platform\t{0}\tx64;1033,1036\t0", staged),
+                    String.Format("platform\t{0}\t{1};1033,1036\t0", staged, platform),
                     String.Format("install\t{0}\tKEY=\"VALUE\" SKIPCLEANUP=\"1\" TARGETDIR=\"{1}\"\t0", staged, target)
                 }, sandbox.MsiLog);
             }

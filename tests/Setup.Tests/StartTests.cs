@@ -1,6 +1,9 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Torvonix.Dal.Common;
 using Xunit;
@@ -39,6 +42,41 @@ namespace Torvonix.Setup.Tests
 
                     Assert.Null(Ui.Main(""));
                 });
+            }
+        }
+
+        [Fact]
+        public void ASecondCopyWarnsAndShowsNoWizard()
+        {
+            // Under Mono the named mutex is shared by threads, not processes: another thread holds it here.
+            using (Sandbox sandbox = new Sandbox())
+            using (ManualResetEvent held = new ManualResetEvent(false), done = new ManualResetEvent(false))
+            {
+                Thread firstCopy = new Thread(() =>
+                {
+                    using (Mutex mutex = new Mutex(true, "PPDesktop setup Mutex"))
+                    {
+                        held.Set();
+                        done.WaitOne();
+                        mutex.ReleaseMutex();
+                    }
+                });
+                firstCopy.Start();
+                held.WaitOne();
+                try
+                {
+                    MethodInfo main = typeof(SetupWizard).Assembly.GetType("Torvonix.Setup.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+                    Ui.Run(() =>
+                    {
+                        Assert.Equal(1, Ui.CloseMessageBoxes(() => main.Invoke(null, new object[] { new[] { "/imagepath", sandbox.Image } })));
+                        Assert.Empty(Application.OpenForms.OfType<SetupWizard>());
+                    });
+                }
+                finally
+                {
+                    done.Set();
+                    firstCopy.Join();
+                }
             }
         }
 
