@@ -14,7 +14,7 @@ for arg in "$@"; do
 done
 if [ -n "$online" ] && [ -n "$UPDATE_RELEASE" ]; then
     dotnet build -v q -nologo "$stubs/UpdateService/UpdateService.csproj" >&2
-    mono "$stubs/UpdateService/bin/Debug/net48/UpdateService.exe" "${UPDATE_PORT:-8731}" "$UPDATE_RELEASE" &
+    "$stubs/run.sh" mono "$stubs/UpdateService/bin/Debug/net48/UpdateService.exe" "${UPDATE_PORT:-8731}" "$UPDATE_RELEASE" &
     service=$!
     trap 'kill $service' EXIT
     sleep 1

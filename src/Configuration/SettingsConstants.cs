@@ -78,7 +78,12 @@ namespace Torvonix.Configuration
 
 				if (retKey != null && !String.IsNullOrEmpty(pathElement))
 				{
-					retKey = retKey.OpenSubKey(pathElement, writable);
+					RegistryKey subKey = retKey.OpenSubKey(pathElement, writable);
+					if (retKey != key)
+					{
+						retKey.Close();
+					}
+					retKey = subKey;
 				}
 			} while (indx != -1);
 			return retKey;
@@ -89,12 +94,14 @@ namespace Torvonix.Configuration
 			try
 			{
 				//Create new key
-				RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName);
-
-				//Open the sourceKey we are copying from
-				RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy);
-
-				RecurseCopyKey(sourceKey, destinationKey);
+				using (RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName))
+				{
+					//Open the sourceKey we are copying from
+					using (RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy))
+					{
+						RecurseCopyKey(sourceKey, destinationKey);
+					}
+				}
 				return true;
 			}
 			catch
@@ -116,9 +123,11 @@ namespace Torvonix.Configuration
 			//Now Create all of the child keys
 			foreach (String sourceSubKeyName in sourceKey.GetSubKeyNames())
 			{
-				RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
-				RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-				RecurseCopyKey(sourceSubKey, destSubKey);
+				using (RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName))
+				using (RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName))
+				{
+					RecurseCopyKey(sourceSubKey, destSubKey);
+				}
 			}		
 		}
 

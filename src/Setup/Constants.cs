@@ -20,8 +20,8 @@ namespace Torvonix.Setup
 
         internal const String TorvonixAssembly = "Torvonix.exe";
 
-        internal const String _DownloadPath = "http://downloads.example/Download/";
-        internal const String _UpdateServiceURL = "http://services.example/ECommerce-WS/Admin/Update.asmx";
+        internal const String _DownloadPath = "https://downloads.example/Download/";
+        internal const String _UpdateServiceURL = "https://services.example/ECommerce-WS/Admin/Update.asmx";
         /// <summary>
         /// Taken from the data layer's provider name so both sides name the same SQL Server Compact
         /// assembly.

@@ -54,11 +54,16 @@ namespace Torvonix.Setup
 				client.Proxy = m_ProxyServer;
 			}
 			System.Uri sourceUri = new Uri(m_Source);
-			Stream source = client.OpenRead(sourceUri);
+			Stream source = null;
 			Stream destination = null;
 			
 			try
 			{
+				using (client)
+				{
+					source = client.OpenRead(sourceUri);
+				}
+
 				if(source == null || !source.CanRead)
 				{
 					throw new IOException(String.Format("Can not read source file '{0}'", m_Source));
@@ -129,6 +134,10 @@ namespace Torvonix.Setup
 			}
 			catch (Exception e)
 			{
+				if (ErrorHandler == null)
+				{
+					throw;
+				}
 				ErrorHandler(this, new DownloadErrorEventArgs(e));
 				return;
 			}

@@ -63,7 +63,7 @@ namespace Torvonix.Setup
         /// <returns></returns>
         internal static string GetX86ProgramFilesDirectory()
         {
-            DirectoryInfo info = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+            DirectoryInfo info = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
             return info.FullName + Path.DirectorySeparatorChar;
         }
 
@@ -126,10 +126,12 @@ namespace Torvonix.Setup
             ProcessStartInfo startInfo = new ProcessStartInfo(ngenPath, startInfoParams);
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
-            Process process = Process.Start(startInfo);
-            // Blocks until ngen finishes. Its exit code is not checked, so a failed ngen does not
-            // show up here.
-            process.WaitForExit();
+            using (Process process = Process.Start(startInfo))
+            {
+                // Blocks until ngen finishes. Its exit code is not checked, so a failed ngen does not
+                // show up here.
+                process.WaitForExit();
+            }
         }
 
         internal static bool ToBoolean(object value)
@@ -255,12 +257,15 @@ namespace Torvonix.Setup
 
         internal static ConnectionProfile GetDefaultProfile()
         {
-            // The key returned here is never closed.
             RegistryKey key = SettingsConstants.Read(Registry.LocalMachine, SettingsConstants.GetRootKey(), false);
             // Returns null unless a ConnectionString value exists, so the fallback default below
             // is only for a value that is present but unreadable as a string.
             if (key == null || key.GetValue("ConnectionString") == null)
+            {
+                if (key != null)
+                    key.Close();
                 return null;
+            }
 
             try
             {
@@ -282,6 +287,10 @@ namespace Torvonix.Setup
             catch
             {
                 return null;
+            }
+            finally
+            {
+                key.Close();
             }
         }
 

@@ -524,7 +524,7 @@ namespace Torvonix.Setup
                         String localTorvonixVersion = GetMSIProperty("Version", SettingsConstants._TorvonixVersion, true);
 
                         Update downloader = new Update();
-                        downloader.Url = @"http://updates.example/ECommerce-WS/Admin/Update.asmx";
+                        downloader.Url = @"https://updates.example/ECommerce-WS/Admin/Update.asmx";
                         downloader.FindUpdateCompleted += new FindUpdateCompletedEventHandler(updateWS_FindUpdateCompleted);
                         String locale = GetCurrentLocaleName();
                         downloader.FindUpdateAsync(locale, localTorvonixVersion, acceptBetaBuilds, false);
@@ -560,7 +560,7 @@ namespace Torvonix.Setup
                     String locVersion = Helper.GetTorvonixVersion();
                     if (!String.IsNullOrEmpty(locVersion) && InstallHelper.IsTorvonixInstalled(target))
                     {
-                        isCurrentVersion = locVersion.CompareTo(e.Result.TorvonixDownload.Version) >= 0;
+                        isCurrentVersion = new Version(locVersion).CompareTo(new Version(e.Result.TorvonixDownload.Version)) >= 0;
                     }
                 }
                 if (isCurrentVersion)
@@ -936,6 +936,8 @@ namespace Torvonix.Setup
             {
                 Type lastPage = m_Pages.Pop();
                 NavigateToPage(lastPage);
+                // Going back does not record the page left as one to come back to.
+                m_Pages.Pop();
             }
 
         }

@@ -18,7 +18,7 @@ namespace Torvonix.Setup
 		{
 			get
 			{
-				return CreateFont("Times New Roman", 12f, FontStyle.Regular);
+				return CreateFont("Courier New", 12f, FontStyle.Regular);
 			}
 		}
 		internal static Font NormalText

@@ -63,6 +63,12 @@ namespace Torvonix.Setup.Tests
                     Ui.Field<TextBox>(page, "txtTargetDir").Text = "  ";
                     Assert.Equal(1, Ui.CloseMessageBoxes(() => Ui.Next(wizard)));
                     Assert.Same(page, Ui.Page(wizard));
+                    // Back goes page by page: to the ready-to-install page, then to the licence.
+                    Button back = Ui.Field<Button>(wizard, "backButton");
+                    back.PerformClick();
+                    Ui.WaitForPage<StartInstall>(wizard);
+                    back.PerformClick();
+                    Assert.IsType<EULA>(Ui.Page(wizard));
                     Ui.Close(wizard);
                 });
                 Assert.Empty(sandbox.MsiLog);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Win32;
@@ -104,6 +105,8 @@ namespace Torvonix.Setup.Tests
                         SetupWizard wizard = StartOnline();
                         Installation page = Ui.InstallWith(wizard);
                         Assert.Equal(PSResources.Resource.GetMessage("InstallationComplete"), Ui.Status(page));
+                        // The service was called over HTTPS, so it hands out HTTPS downloads.
+                        Assert.All(Ui.Field<InstallItem[]>(page, "m_Items").Where(i => i.Path != null), i => Assert.StartsWith("https://", i.Path));
                         Ui.Close(wizard);
                     });
                 }
@@ -127,6 +130,24 @@ namespace Torvonix.Setup.Tests
                 using (new UpdateServer(sandbox.Image))
                     Assert.Equal(PSResources.Resource.GetMessage("SystemUptoDate"), MessageOf(sandbox));
                 Assert.Empty(sandbox.MsiLog);
+
+                // An installed 9.0 is older than release 10.0, though it sorts after it as text.
+                WriteRelease(sandbox, "10.0", false);
+                Directory.CreateDirectory(sandbox.DefaultTarget);
+                File.WriteAllText(Path.Combine(sandbox.DefaultTarget, "Torvonix.exe"), "");
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Torvonix Ltd\Install"))
+                {
+                    key.SetValue("Version", "9.0");
+                    key.SetValue("TARGETDIR", sandbox.DefaultTarget);
+                }
+                using (new UpdateServer(sandbox.Image))
+                    Ui.Run(() =>
+                    {
+                        SetupWizard wizard = StartOnline();
+                        Ui.WaitFor(() => Ui.Finished(wizard) || Ui.Page(wizard) is EULA);
+                        Assert.IsType<EULA>(Ui.Page(wizard));
+                        Ui.Close(wizard);
+                    });
             }
         }
 

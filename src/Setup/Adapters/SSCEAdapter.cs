@@ -77,7 +77,7 @@ namespace Torvonix.Setup.Adapters
         {
             get
             {
-                return string.Format("{0}/{1}", "http://www.vendor.example/Download/", "Components/Microsoft/");
+                return string.Format("{0}/{1}", "https://www.vendor.example/Download/", "Components/Microsoft/");
             }
         }
 

@@ -125,7 +125,7 @@ namespace Torvonix.Setup.Native
         Direct = 2, // database direct read/write without transaction
         Create = 3, // create new database, transact mode read/write
         CreateDirect = 4, // create new database, direct mode read/write
-        PatchFile = 8
+        PatchFile = 16 // 32 / sizeof(WCHAR), the value for the wide calls
     }
 
     internal enum MsiDbState

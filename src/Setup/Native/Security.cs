@@ -85,8 +85,8 @@ namespace Torvonix.Setup.Native
                 // Keeps owner alive until WinVerifyTrust returns, so its handle is not released
                 // mid-call.
                 GC.KeepAlive(owner);
-                // Any non-negative result counts as trusted.
-                return (val >= 0);
+                // Only a zero result counts as trusted.
+                return (val == 0);
             }
         }
 

@@ -16,7 +16,7 @@ namespace Torvonix.Setup.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://updates.example/ECommerce-WS/Admin/Update.asmx")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.example/ECommerce-WS/Admin/Update.asmx")]
         public string LordeLor_UpdateService_Update {
             get {
                 return ((string)(this["LordeLor_UpdateService_Update"]));
